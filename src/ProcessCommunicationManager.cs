@@ -135,6 +135,10 @@ namespace ProcessCommunication
 				return thread;
 			}
 
+			// The threads of an earlier run end first, or they would wake to _appRunning true and
+			// run beside the new ones.
+			_inputThread?.Join();
+			_outputThread?.Join();
 			_appRunning = true;
 			_inputThread = StartIOThread(_name+"_input", ProcessInput);
 			_outputThread = StartIOThread(_name+"_output", ProcessOutput);
