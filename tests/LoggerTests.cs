@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -27,11 +28,11 @@ namespace ProcessCommunication.Tests
         [Fact]
         public void FileLoggerReplacesAnEarlierFileAndKeepsEveryLine()
         {
-            // The folder that FileLogger's constructor names, which the game creates.
-            var folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).Replace("Roaming", "") + "LocalLow/ValvoLio/Outcore/";
-            Directory.CreateDirectory(folder);
+            // The game creates the folder that FileLogger's constructor names.
             var name = "test_" + Guid.NewGuid().ToString("N");
-            File.WriteAllText(folder + name + ".log", "earlier run" + Environment.NewLine);
+            var path = (string)typeof(FileLogger).GetField("_path", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(new FileLogger(name));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "earlier run" + Environment.NewLine);
 
             var console = Capture(() =>
             {
@@ -44,8 +45,8 @@ namespace ProcessCommunication.Tests
                 });
             });
 
-            var lines = File.ReadAllLines(folder + name + ".log");
-            File.Delete(folder + name + ".log");
+            var lines = File.ReadAllLines(path);
+            File.Delete(path);
             Assert.Equal(300, lines.Length);
             Assert.Equal(100, lines.Count(line => line == "error: bad"));
             Assert.Equal(100, lines.Count(line => line == "warning: odd"));
