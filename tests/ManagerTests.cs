@@ -221,6 +221,8 @@ namespace ProcessCommunication.Tests
             utility.SendReplyNobodyWaitsFor();
 
             TickUntil(() => _gameLog.Count("received callback we're not waiting for") == 1);
+            _game.Tick();
+            Assert.Empty(_replies[3]);
             utility.ReplyToHeldMessage();
             TickUntil(() => _replies[3].Count == 1);
             Assert.Equal("LATER", _replies[3][0]);
