@@ -43,9 +43,9 @@ namespace ProcessCommunication
 		MemoryMappedFile _inputMappedFile;
 		MemoryMappedFile _outputMappedFile;
 
-		//static so after opening if should be consistent between all instances
-		static Mutex _inputMutex;
-		static Mutex _outputMutex;
+		// Per instance, so a manager with other mapped files keeps the lock of its own regions.
+		Mutex _inputMutex;
+		Mutex _outputMutex;
 
 		Dictionary<Guid, MessageToClient> _awaitingCallbacks = new Dictionary<Guid, MessageToClient>();
 		Queue<MessageToClient> _outputMessageQueue = new Queue<MessageToClient>();

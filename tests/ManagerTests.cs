@@ -95,6 +95,26 @@ namespace ProcessCommunication.Tests
         }
 
         [Fact]
+        public void ManagerKeepsItsOwnLockWhenAnotherUsesOtherFiles()
+        {
+            var other = new ProcessCommunicationManager();
+            using (var utilityLock = new Mutex(true, _toUtility + "_mutex"))
+            {
+                StartGame();
+                other.Initialize("other", new ProcessCommunicationManager.Settings { inputMappedFileName = _toGame + "_other", outputMappedFileName = _toUtility + "_other" }, null, _gameLog, false);
+                Request(1, "one");
+                Thread.Sleep(300);
+
+                // The utility holds the lock on its region, so the game must not write there yet.
+                using (var region = MemoryMappedFile.CreateOrOpen(_toUtility, 65535))
+                using (var stream = region.CreateViewStream())
+                    Assert.False(new StreamString(stream).DoesStreamContainData());
+                utilityLock.ReleaseMutex();
+            }
+            other.Deinitialize();
+        }
+
+        [Fact]
         public void OneWayMessageGetsNoReply()
         {
             StartGame();
