@@ -565,6 +565,7 @@ namespace ProcessCommunication
 			timeSinceLastRestartAttemptStopWatch.Restart();
             if (!_settings.dontCreateWindowsUtilityProcess)
             {
+                _targetProcess?.Dispose();
                 _targetProcess = new Process();
                 _targetProcess.StartInfo.FileName = _settings.targetProcessPath;
 
@@ -709,6 +710,7 @@ namespace ProcessCommunication
 				{
 					
 				}
+				process.Dispose();
 			}
 
 			return null;
