@@ -285,11 +285,11 @@ namespace ProcessCommunication
 						{
 							_inputMutex.WaitOne();
 
-							using (var hitStream = _inputMappedFile.CreateViewStream())
+							using (var viewStream = _inputMappedFile.CreateViewStream())
 							{
-								hitStream.Position = 0;
+								viewStream.Position = 0;
 
-								StreamString ss = new StreamString(hitStream);
+								StreamString ss = new StreamString(viewStream);
 
 								_didRecievenewMessage = ss.DoesStreamContainData();
 
@@ -585,9 +585,9 @@ namespace ProcessCommunication
 			{
 				_inputMutex.WaitOne();
 
-				using (var hitStream = _inputMappedFile.CreateViewStream())
+				using (var viewStream = _inputMappedFile.CreateViewStream())
 				{
-					StreamString ss = new StreamString(hitStream);
+					StreamString ss = new StreamString(viewStream);
 					ss.ClearStream();
 					
 				}
@@ -605,9 +605,9 @@ namespace ProcessCommunication
 			{
 				_outputMutex.WaitOne();
 
-				using (var hitStream = _outputMappedFile.CreateViewStream())
+				using (var viewStream = _outputMappedFile.CreateViewStream())
 				{
-					StreamString ss = new StreamString(hitStream);
+					StreamString ss = new StreamString(viewStream);
 					ss.ClearStream();
 				}
 			}
@@ -632,9 +632,9 @@ namespace ProcessCommunication
 				try
 				{
 					_outputMutex.WaitOne();
-					using (var hitStream = memoryMappedFile.CreateViewStream())
+					using (var viewStream = memoryMappedFile.CreateViewStream())
 					{
-						StreamString ss = new StreamString(hitStream);
+						StreamString ss = new StreamString(viewStream);
 						var containsData = ss.DoesStreamContainData();
 
 						if (!containsData)
