@@ -39,8 +39,7 @@ namespace ProcessCommunication
 			ioStream.BeginRead(inBuffer, 0, len, asyncResult =>
 			{
 				ioStream.EndRead(asyncResult);
-				var string_ = streamEncoding.GetString(inBuffer);
-				onComplete(string_);
+				onComplete(streamEncoding.GetString(inBuffer));
 			}, null);
 		}
 
